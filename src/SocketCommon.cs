@@ -126,9 +126,10 @@ public class SocketCommon
                 // what was received.
                 dataReceived = Encoding.UTF8.GetString(receivedBytes, index, receivedBytes.Length - index).TrimEnd();
 
-                // Offset just past the first EOL, taken relative to the kept bytes; with 3 kept
-                // bytes and EOL at string index 7 this gives 5.
-                EOLIndex = (dataReceived.IndexOf(EOL) + 1 - transmission.IncompletePacketBytes.Count);
+                // Byte offset just past the first EOL, taken relative to the kept bytes; with 3 kept
+                // bytes and EOL at byte 7 this gives 5. Counted in bytes, as UTF-8 text may hold
+                // characters of several bytes.
+                EOLIndex = Encoding.UTF8.GetByteCount(dataReceived.Substring(0, dataReceived.IndexOf(EOL) + 1)) - transmission.IncompletePacketBytes.Count;
                 transmissionFinished = dataReceived.Contains(EOL.ToString());
 
                 byte[] dataReceivedBytes = Encoding.UTF8.GetBytes(dataReceived);
