@@ -3,7 +3,7 @@ using System.Net.Sockets;
 
 /// <summary>
 /// Client side of the shared socket code; it owns ServerSocket, and Active is true only while
-/// ServerSocket is set.
+/// ServerSocket is set and connected.
 /// </summary>
 public class SocketClient : SocketCommon
 {

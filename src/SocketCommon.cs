@@ -28,7 +28,7 @@ public class SocketCommon
 
     protected bool Active
     {
-        get { return ServerSocket != null; }
+        get { return ServerSocket != null && ServerSocket.Connected; }
     }
 
     protected static void CloseSocket(ref Socket socket)
@@ -82,15 +82,25 @@ public class SocketCommon
         var transmission = (TransmissionProgress)asyncResult.AsyncState;
         var remoteSocket = transmission.RemoteSocket;
 
-        // EndReceive returns zero when the peer has closed the connection.
-        int receivedSize = remoteSocket.EndReceive(asyncResult);
+        // EndReceive returns zero when the peer has closed the connection; a reset connection
+        // throws, and is closed in the same way.
+        int receivedSize;
+        try
+        {
+            receivedSize = remoteSocket.EndReceive(asyncResult);
+        }
+        catch (SocketException)
+        {
+            receivedSize = 0;
+        }
 
         bool transmissionFinished = false;
 
         if (receivedSize == 0)
         {
             Console.WriteLine("Connection was closed: " + remoteSocket.RemoteEndPoint?.ToString());
-            // Only the local copy of the socket is cleared here, so ServerSocket keeps its value.
+            // Only the local copy of the socket is cleared here, so ServerSocket keeps its value;
+            // being disconnected, it no longer counts as Active, and StartClient can connect again.
             CloseSocket(ref remoteSocket);
         }
         else
@@ -159,10 +169,12 @@ public class SocketCommon
                 else
                 {
                     // if message is not complete on this recv, add it to the incomplete
-                    // message bytes and wait for the rest of the transmission
+                    // message bytes and wait for the rest of the transmission. The bytes are kept
+                    // as received, not trimmed and re-encoded, so trailing whitespace and a
+                    // character cut by the split survive.
                     int incompleteCount = transmission.IncompletePacketBytes.Count;
-                    for (int i = incompleteCount; i < dataReceivedBytes.Length; i++)
-                        transmission.IncompletePacketBytes.Add(dataReceivedBytes[i]);
+                    for (int i = incompleteCount + index; i < receivedBytes.Length; i++)
+                        transmission.IncompletePacketBytes.Add(receivedBytes[i]);
 
                     // No terminator yet: keep the bytes and wait for the next receive.
                     break;
@@ -214,5 +226,14 @@ public class SocketCommon
     private static void SendCallback(IAsyncResult asyncResult)
     {
         var state = (TransmissionProgress)asyncResult.AsyncState;
+        try
+        {
+            // Ends the send, so that an error in it is shown rather than lost.
+            state.RemoteSocket.EndSend(asyncResult);
+        }
+        catch (SocketException exception)
+        {
+            Console.WriteLine("Send failed: " + exception.Message);
+        }
     }
 }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using _3110A_Remote_Control;
 using Xunit;
 
@@ -122,5 +123,22 @@ public class RemoteControlClientWireTests
         device.Write(replies, 0, replies.Length);
 
         Poll.Until(() => client.CurrentState.SystemStatus == "Run");
+    }
+
+    [Fact]
+    public void RequestDirListWaitsForASlowReplyWithoutFolders()
+    {
+        var listing = Task.Run(() => client.RequestDirList("/"));
+
+        // The device reads the request, then answers later than 200 ms, with no folders field.
+        var request = new StringBuilder();
+        var buffer = new byte[64];
+        while (!request.ToString().Contains("FileList /"))
+            request.Append(Encoding.UTF8.GetString(buffer, 0, device.Read(buffer, 0, buffer.Length)));
+        Thread.Sleep(300);
+        byte[] reply = Encoding.UTF8.GetBytes("FileList: {\"files\":[\"a.seq\"]}|");
+        device.Write(reply, 0, reply.Length);
+
+        Assert.Equal("/a.seq", Assert.Single(listing.Result, entry => !entry.folderType).path);
     }
 }

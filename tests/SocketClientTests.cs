@@ -44,14 +44,22 @@ public class SocketClientTests : IDisposable
     }
 
     [Fact]
-    public void MessageInTwoPiecesArrivesOnceAndWhole()
+    public void MessageInPiecesArrivesOnceAndWhole()
     {
-        Write("Lab");
-        Thread.Sleep(100); // a pause, so the two pieces come in separate receives
-        Write("VIEWData: {}|");
-        Write("next|");
+        // A first message, so that the receives are running before the pieces come.
+        Write("first|");
+        WaitForMessages(1);
 
-        Assert.Equal(new[] { "LabVIEWData: {}", "next" }, WaitForMessages(2));
+        // Cut right after a space and inside the two bytes of 'è', with a pause after each piece
+        // so that each comes in its own receive.
+        byte[] bytes = Encoding.UTF8.GetBytes("Une pièce|next|");
+        foreach (var (start, end) in new[] { (0, 4), (4, 7), (7, bytes.Length) })
+        {
+            peer.Write(bytes, start, end - start);
+            Thread.Sleep(100);
+        }
+
+        Assert.Equal(new[] { "first", "Une pièce", "next" }, WaitForMessages(3));
     }
 
     [Fact]
@@ -70,6 +78,21 @@ public class SocketClientTests : IDisposable
         Write(message + "|");
 
         Assert.Equal(new[] { message }, WaitForMessages(1));
+    }
+
+    [Fact]
+    public void StartClientConnectsAgainAfterThePeerResetsOrCloses()
+    {
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        void ConnectsAgain() => Poll.Until(() => { client.StartClient("127.0.0.1", port); return listener.Pending(); });
+
+        // With a linger time of zero, closing sends a reset.
+        peer.Socket.LingerState = new LingerOption(true, 0);
+        peer.Socket.Close();
+        ConnectsAgain();
+
+        listener.AcceptTcpClient().Close();
+        ConnectsAgain();
     }
 
     [Fact]

@@ -18,6 +18,11 @@ namespace _3110A_Remote_Control
 
         private SocketClient Connection = new SocketClient();
 
+        /// <summary>
+        /// Set by ProcessResponse when a FileList reply has been read into LastRequestedDir.
+        /// </summary>
+        private AutoResetEvent FileListReceived = new AutoResetEvent(false);
+
         private bool _enabled = false;
         private bool _disposed = false;
 
@@ -48,7 +53,7 @@ namespace _3110A_Remote_Control
             States.Add(1, "Interlock");
             States.Add(2, "Fault");
             States.Add(4, "Overload");
-            States.Add(81, "Overvoltage");
+            States.Add(8, "Overvoltage");
             States.Add(16, "Overtemp");
             States.Add(32, "Run");
             States.Add(128, "Ready");
@@ -103,12 +108,13 @@ namespace _3110A_Remote_Control
             List<Directory> dirList = new List<Directory>();
             List<Directory> subDirList = new List<Directory>();
 
+            FileListReceived.Reset(); //Forget a reply that came in after an earlier request gave up.
             Request(String.Concat(FILELIST, " ", pathName));
 
-            int reply_delay = 200;
-            // Waits a fixed time for the FileList reply; a slower reply leaves the previous
-            // listing in LastRequestedDir.
-            Thread.Sleep(reply_delay); //Wait for a reply to come in. Inelegant I know.
+            int reply_timeout = 5000;
+            // Waits for the FileList reply, so neither the previous listing nor an empty one is used.
+            if (!FileListReceived.WaitOne(reply_timeout))
+                throw new TimeoutException("No FileList reply for " + pathName);
 
             // Directory is a struct, so this is a copy and changing parent here leaves
             // LastRequestedDir as it is.
@@ -121,7 +127,7 @@ namespace _3110A_Remote_Control
 
             // Reads dir.folders before recursing, because each recursive call overwrites
             // LastRequestedDir.
-            for (int f = 0; f < dir.folders.Count; f++)
+            for (int f = 0; f < (dir.folders?.Count ?? 0); f++)
             {
                 Directory subDir = new Directory();
                 subDirList.Clear(); //Just to make sure we don't get garbish.
@@ -143,7 +149,7 @@ namespace _3110A_Remote_Control
                 }
             }
 
-            for (int g = 0; g < dir.files.Count; g++)
+            for (int g = 0; g < (dir.files?.Count ?? 0); g++)
             {
                 Directory filedir = new Directory();
                 subDirList.Clear(); //Just to make sure we don't get garbish.
@@ -254,6 +260,7 @@ namespace _3110A_Remote_Control
             {
                 case FILELIST: //FileList
                     LastRequestedDir = Deserialize<Directory>(payload);
+                    FileListReceived.Set();
                     break;
 
                 case "LabVIEWData": //Settings dump
@@ -304,8 +311,7 @@ namespace _3110A_Remote_Control
             [JsonInclude] public bool folderType { get; set; }      //true for folder, false for regular file
             [JsonInclude] public bool mounted { get; private set; }
             /// <summary>
-            /// Null when the reply has no folders field; RequestDirList reads Count without a null
-            /// check.
+            /// Null when the reply has no folders field; RequestDirList then lists no folders.
             /// </summary>
             [JsonInclude] public List<string> folders { get; private set; }
             [JsonInclude] public List<string> files { get; private set; }
