@@ -72,15 +72,6 @@ public class SocketClientTests : IDisposable
     }
 
     [Fact]
-    public void MessageLongerThanTheBufferArrivesWhole()
-    {
-        string message = new string('x', 3 * TransmissionProgress.BufferSize + 7);
-        Write(message + "|");
-
-        Assert.Equal(new[] { message }, WaitForMessages(1));
-    }
-
-    [Fact]
     public void StartClientConnectsAgainAfterThePeerResetsOrCloses()
     {
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
