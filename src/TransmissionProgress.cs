@@ -7,11 +7,11 @@ using System.Net.Sockets;
 public class TransmissionProgress
 {
     /// <summary>
-    /// Matches the length of ReceiveBuffer; change both together.
+    /// Length of ReceiveBuffer.
     /// </summary>
     public const int BufferSize = 1024;
     public Socket RemoteSocket;
     public int CompletePacketSize = 0;
-    public byte[] ReceiveBuffer = new byte[1024];
+    public byte[] ReceiveBuffer = new byte[BufferSize];
     public List<byte> IncompletePacketBytes = new List<byte>();
 }
