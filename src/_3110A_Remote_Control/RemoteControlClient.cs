@@ -121,8 +121,7 @@ namespace _3110A_Remote_Control
             Directory dir = LastRequestedDir;
 
             dir.folderType = true; //Set this directory to a folder, albeit not a leaf node.
-            String original_parent = dir.parent;
-            dir.parent = String.Concat(original_parent, "/");
+            dir.parent = String.Concat(dir.parent, "/");
             dirList.Add(dir);
 
             // Reads dir.folders before recursing, because each recursive call overwrites
@@ -178,9 +177,8 @@ namespace _3110A_Remote_Control
 
         public void LoadNetworkFile(string filename)
         {
-            string temp = RootNode;
             // RootNode ends with '/', so filename should be given without a leading slash.
-            Request(String.Concat("LoadFile", " ", temp, filename));
+            Request(String.Concat("LoadFile", " ", RootNode, filename));
         }
 
         public void Play()
@@ -200,8 +198,7 @@ namespace _3110A_Remote_Control
 
         public void LoadFile(string fileLoadRequest)
         {
-            string requestString = "FileLoad " + fileLoadRequest;
-            Request(requestString);
+            Request("FileLoad " + fileLoadRequest);
         }
 
 
