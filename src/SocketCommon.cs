@@ -72,7 +72,7 @@ public class SocketCommon
             0,
             TransmissionProgress.BufferSize,
             SocketFlags.None,
-            new AsyncCallback(ReceiveCallback),
+            ReceiveCallback,
             transmission
         );
     }
@@ -140,7 +140,7 @@ public class SocketCommon
                 // bytes and EOL at byte 7 this gives 5. Counted in bytes, as UTF-8 text may hold
                 // characters of several bytes.
                 EOLIndex = Encoding.UTF8.GetByteCount(dataReceived.Substring(0, dataReceived.IndexOf(EOL) + 1)) - transmission.IncompletePacketBytes.Count;
-                transmissionFinished = dataReceived.Contains(EOL.ToString());
+                transmissionFinished = dataReceived.Contains(EOL);
 
                 byte[] dataReceivedBytes = Encoding.UTF8.GetBytes(dataReceived);
 
@@ -213,7 +213,7 @@ public class SocketCommon
             0,
             bytesToSend.Length,
             SocketFlags.None,
-            new AsyncCallback(SendCallback),
+            SendCallback,
             transmission);
     }
 
