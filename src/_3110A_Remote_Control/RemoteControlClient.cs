@@ -12,7 +12,7 @@ namespace _3110A_Remote_Control
     public class RemoteControlClient
     {
         /// <summary>
-        /// Not used by the code shown; the port actually used comes from the constructor.
+        /// Not used; the port actually used comes from the constructor.
         /// </summary>
         private const int listenPort = 47777;
 
